@@ -1102,17 +1102,17 @@ internal partial class Module1
     /// <summary>
     /// Computes result = t2 - t1 in seconds and microseconds and returns 1 when the result is
     /// negative. For example, {5, 200000} minus {3, 900000} is 1300000 us, giving {1, 300000}. The
-    /// total is held in an int, so gaps beyond about 2147 seconds overflow. Division truncates
+    /// total is held in 64 bits, so long gaps do not overflow. Division truncates
     /// toward zero, so a negative result has both parts negative: -1300000 gives {-1, -300000}.
     /// </summary>
     internal static unsafe int timeval_subtract(timeval* result, timeval* t2,
     timeval* t1)
     {
-        int difference = (*(int*)t2 - *(int*)t1) * 1000000 - *(int*)((byte*)t1 + 4) +
+        long difference = ((long)*(int*)t2 - *(int*)t1) * 1000000 - *(int*)((byte*)t1 + 4) +
         *(int*)((byte*)t2 + 4);
-        int seconds = difference / 1000000;
+        int seconds = (int)(difference / 1000000);
         *(int*)result = seconds;
-        *(int*)((byte*)result + 4) = difference - seconds * 1000000;
+        *(int*)((byte*)result + 4) = (int)(difference - seconds * 1000000L);
         return difference < 0 ? 1 : 0;
     }
 

@@ -23,6 +23,10 @@ public unsafe class HelperTests
         Assert.Equal(1, Module1.timeval_subtract(result, Time(3, 900000), Time(5, 200000)));
         Assert.Equal(-1, At<int>(result, 0));
         Assert.Equal(-300000, At<int>(result, 4));
+
+        Assert.Equal(0, Module1.timeval_subtract(result, Time(3000, 0), Time(0, 0)));
+        Assert.Equal(3000, At<int>(result, 0));
+        Assert.Equal(0, At<int>(result, 4));
     }
 
     [Fact]
