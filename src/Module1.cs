@@ -106,14 +106,14 @@ internal partial class Module1
                                 } while (rowIndex < blockHeight);
                             }
                             // A solid block joins the run on its left only if the left neighbour
-                            // has the same first-pixel colour, is in state 4, has the same y and
-                            // height, and ends exactly at this block's x. Otherwise it becomes a
-                            // new run head in state 4.
+                            // has the same first-pixel colour, is in state 4 or already joined
+                            // this run, has the same y and height, and ends exactly at this
+                            // block's x. Otherwise it becomes a new run head in state 4.
                             if (!uniform)
                             {
                                 runLength = 1;
                             }
-                            else if (column > 0 && previousColor == color && *(int*)((byte*)block - 52) == 4 &&
+                            else if (column > 0 && previousColor == color && (runLength > 1 || *(int*)((byte*)block - 52) == 4) &&
                             *(uint*)((byte*)block - 72) == blockY &&
                             *(uint*)((byte*)block - 56) == blockHeight &&
                             *(uint*)((byte*)block - 76) + *(uint*)((byte*)block - 60) ==

@@ -86,4 +86,21 @@ public unsafe class BlockGridTests
         Assert.Equal(128u, blocks[15 + 4]);
         Assert.Equal(128u, blocks[45 + 4]);
     }
+
+    [Fact]
+    public void MarkSolidBlocksGrowsARunPastTwoBlocks()
+    {
+        uint* pixels = Noise(512, 128);
+        Fill(pixels, 512, 0, 0, 384, 128, 0x00405060u);
+        uint* blocks;
+        int count;
+
+        Module1.CreateBlocks(null, null, Frame(512, 128, pixels), &blocks, &count);
+
+        Assert.Equal(384u, blocks[4]);
+        Assert.Equal(4u, blocks[6]);
+        Assert.Equal(0u, blocks[15 + 6]);
+        Assert.Equal(0u, blocks[30 + 6]);
+        Assert.Equal(1u, blocks[45 + 6]);
+    }
 }
