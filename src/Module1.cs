@@ -506,12 +506,11 @@ internal partial class Module1
         applications_queue_* application;
         windows_handlers_* handler;
         _RTL_CRITICAL_SECTION* section;
-        int users = *(int*)((byte*)reader + 5388);
         // With check set, a null collabReaderInstance ends the search before the +548 section is
         // taken.
         if (check && collabReaderInstance == null)
         {
-            *(int*)((byte*)reader + 5388) = users - 1;
+            *(int*)((byte*)reader + 5388) = *(int*)((byte*)reader + 5388) - 1;
             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)reader + 620));
             return null;
         }
@@ -882,9 +881,8 @@ internal partial class Module1
     bool keep_pos)
     {
         collaborationApplication* application;
-        int maxHeight;
+        int maxHeight = 0;
         int maxWidth = 0;
-        maxHeight = 0;
         if (critsec)
         {
             EnterCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)sender + 60));
@@ -905,27 +903,15 @@ internal partial class Module1
             do
             {
                 width = *(int*)((byte*)application + 232);
-                int widest;
-                if (width <= maxWidth)
+                if (width > maxWidth)
                 {
-                    widest = maxWidth;
+                    maxWidth = width;
                 }
-                else
-                {
-                    widest = width;
-                }
-                maxWidth = widest;
                 height = *(int*)((byte*)application + 236);
-                int tallest;
-                if (height <= maxHeight)
+                if (height > maxHeight)
                 {
-                    tallest = maxHeight;
+                    maxHeight = height;
                 }
-                else
-                {
-                    tallest = height;
-                }
-                maxHeight = tallest;
                 application = *(collaborationApplication**)((byte*)application + 16);
             } while (application != null);
             if (critsec)
@@ -952,9 +938,8 @@ internal partial class Module1
         char* cursorId;
         byte cursorType;
         int iconIndex;
-        int offsetY;
+        int offsetY = 0;
         int offsetX = 0;
-        offsetY = 0;
         if (buf == null || len < 7u)
         {
             return;
@@ -1147,8 +1132,7 @@ internal partial class Module1
                     end = end + 1;
                 } while (*end != 0);
             }
-            int length = (int)(end - ori);
-            strcpy_s(copy, (uint)(length + 1), ori);
+            strcpy_s(copy, (uint)(end - ori + 1), ori);
         }
         return copy;
     }
