@@ -10,7 +10,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe int MarkSolidBlocks(collaborationReader* reader, bitmap_queue_* pNode, uint** pBlocks, int divwb, int divhb)
     {
-        uint previousColor = default(uint);
+        uint previousColor = 0u;
         uint* block;
         int runLength;
         int column;
@@ -66,7 +66,7 @@ internal partial class Module1
                         firstPixel = (uint*)(*bitsField + (bitmapWidth * (int)blockY + (int)blockX) * 4);
                         // Only the low 24 bits are compared, so the top byte of a pixel never
                         // stops a block from counting as solid.
-                        color = *firstPixel & 16777215u;
+                        color = *firstPixel & 0xFFFFFFu;
                         state = *(uint*)((byte*)block + 8);
                         if (state == 1u || state == 2u)
                         {
@@ -92,7 +92,7 @@ internal partial class Module1
                                         {
                                             // Stops at the first differing pixel, and the row loop
                                             // then exits as well.
-                                            uniform = (*pixel & 16777215u) == color;
+                                            uniform = (*pixel & 0xFFFFFFu) == color;
                                             pixel = pixel + 1;
                                             pixelIndex = pixelIndex + 1u;
                                             if (pixelIndex >= blockWidth)
@@ -150,7 +150,7 @@ internal partial class Module1
                 rowOffset = rowInts + rowOffset;
                 rowStart = (uint*)((byte*)rowStart + rowBytes);
                 rowsLeft = rowsLeft - 1;
-            } while ((uint)rowsLeft > 0u);
+            } while (rowsLeft > 0);
         }
         return solidCount;
     }
@@ -260,7 +260,7 @@ internal partial class Module1
                 block = block + 15;
                 rowY = rowY + 128u;
                 rowsLeft = rowsLeft - 1;
-            } while ((uint)rowsLeft > 0u);
+            } while (rowsLeft > 0);
         }
         // The bottom row is written after the full-height rows so the grid stays row-major, which
         // matches the row stride MarkSolidBlocks walks.
@@ -291,7 +291,7 @@ internal partial class Module1
                 block = block + 15;
                 bottomX = bottomX + 128u;
                 bottomLeft = bottomLeft - 1;
-            } while ((uint)bottomLeft > 0u);
+            } while (bottomLeft > 0);
         }
         // The bottom-right block takes both lastWidth and lastHeight, and `block` already points
         // at the final record here.
@@ -528,7 +528,7 @@ internal partial class Module1
                     {
                         if (*(HWND__**)handler == hwnd)
                         {
-                            *(int*)((byte*)reader + 5388) = *(int*)((byte*)reader + 5388) + -1;
+                            *(int*)((byte*)reader + 5388) = *(int*)((byte*)reader + 5388) - 1;
                             LeaveCriticalSection(section);
                             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)reader + 620));
                             return application;
@@ -539,7 +539,7 @@ internal partial class Module1
                 application = *(applications_queue_**)((byte*)application + 228);
             } while (application != null);
         }
-        *(int*)((byte*)reader + 5388) = *(int*)((byte*)reader + 5388) + -1;
+        *(int*)((byte*)reader + 5388) = *(int*)((byte*)reader + 5388) - 1;
         LeaveCriticalSection(section);
         LeaveCriticalSection((_RTL_CRITICAL_SECTION*)((byte*)reader + 620));
         return null;
@@ -1145,12 +1145,12 @@ internal partial class Module1
         }
         char* end;
         char* cursor = ori;
-        if (*(short*)ori != 0)
+        if (*ori != '\0')
         {
             do
             {
                 cursor = cursor + 1;
-            } while (*(short*)cursor != 0);
+            } while (*cursor != '\0');
         }
         // The size is in bytes, two per char plus two for the terminator, while wcscpy_s counts in
         // chars.
@@ -1158,12 +1158,12 @@ internal partial class Module1
         if (copy != null)
         {
             end = ori;
-            if (*(short*)ori != 0)
+            if (*ori != '\0')
             {
                 do
                 {
                     end = end + 1;
-                } while (*(short*)end != 0);
+                } while (*end != '\0');
             }
             wcscpy_s(copy, (uint)((end - ori) + 1), ori);
         }
